@@ -16,8 +16,7 @@ public class DataTests
     // test_rows holds (1, 'one') and (2, NULL); test_add(id, name) adds a row
     public DataTests()
     {
-        data.ExecuteReader("DROP TABLE IF EXISTS test_rows; CREATE TABLE test_rows (id integer, name text); CREATE OR REPLACE "
-            + "PROCEDURE test_add(id integer, name text) LANGUAGE sql AS $$ INSERT INTO test_rows VALUES (id, name) $$");
+        data.ExecuteReader("DROP TABLE IF EXISTS test_rows; CREATE TABLE test_rows (id integer, name text); CREATE OR REPLACE PROCEDURE test_add(id integer, name text) LANGUAGE sql AS $$ INSERT INTO test_rows VALUES (id, name) $$");
         data.ExecuteReader(Command("INSERT INTO test_rows VALUES (@id, @name), (2, NULL)", 1, "one"));
     }
 

@@ -1,5 +1,5 @@
-// Stand-in for SQL Server: just enough TDS 7.4 for System.Data.SqlClient (no TLS, MARS, transactions,
-// attention or output parameters), running the SQL on PostgreSQL through Npgsql. It checks no login.
+// Stand-in for SQL Server: just enough TDS 7.4 for System.Data.SqlClient (no TLS or MARS), running
+// the SQL on PostgreSQL through Npgsql. It checks no login.
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -21,7 +21,7 @@ public static class SqlServer
         return ((IPEndPoint)listener.LocalEndpoint).Port;
     }
 
-    // Serves a client while a new task waits for the next; ends with an exception when the client leaves.
+    // Serves a client while a new task waits for the next; a client leaving ends it with an exception.
     static void Serve(TcpListener listener, string postgres)
     {
         var client = new BinaryReader(listener.AcceptTcpClient().GetStream());
