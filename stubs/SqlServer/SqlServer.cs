@@ -13,20 +13,19 @@ public static class SqlServer
         Thread.Sleep(Timeout.Infinite);
     }
 
-    public static int Start(int port, string postgres = "Host=127.0.0.1;Username=postgres;Password=postgres")
+    public static int Start(int port)
     {
         var listener = new TcpListener(IPAddress.Loopback, port);
         listener.Start();
-        Task.Run(() => Serve(listener, postgres));
+        Task.Run(() => Serve(listener));
         return ((IPEndPoint)listener.LocalEndpoint).Port;
     }
 
-    // Serves a client while a new task waits for the next; a client leaving ends it with an exception.
-    static void Serve(TcpListener listener, string postgres)
+    static void Serve(TcpListener listener)
     {
         var client = new BinaryReader(listener.AcceptTcpClient().GetStream());
-        Task.Run(() => Serve(listener, postgres));
-        using var db = new NpgsqlConnection(postgres);
+        Task.Run(() => Serve(listener));
+        using var db = new NpgsqlConnection("Host=127.0.0.1;Username=postgres;Password=postgres");
         db.Open();
         while (true)
         {
@@ -83,7 +82,6 @@ public static class SqlServer
         try
         {
             using var reader = command.ExecuteReader();
-            // int columns go as INTN, the others as NVARCHAR
             var numbers = Enumerable.Range(0, reader.FieldCount).Select(i => reader.GetFieldType(i) == typeof(int)).ToArray();
             if (numbers.Length > 0)
                 reply.Write([0x81, (byte)numbers.Length, 0]);
