@@ -13,6 +13,7 @@ namespace MelneVex.Framework
         /// </summary>
         public DataTable ExecuteReader(SqlCommand command)
         {
+            lock (conn)
             try
             {
                 // Disposing the command here means the shared cmd field is disposed after every
@@ -69,6 +70,7 @@ namespace MelneVex.Framework
         /// </summary>
         public void ExecuteNonQuery(SqlCommand command)
         {
+            lock (conn)
             try
             {
                 command.Connection = conn;
@@ -126,8 +128,11 @@ namespace MelneVex.Framework
         /// </summary>
         public DataTable GetDatabaseNames(string commandString)
         {
-            cmd.CommandText = commandString;
-            return ExecuteReader(cmd);
+            lock (conn)
+            {
+                cmd.CommandText = commandString;
+                return ExecuteReader(cmd);
+            }
         }
         
         /// <summary>
@@ -135,8 +140,11 @@ namespace MelneVex.Framework
         /// </summary>
         public void TestConnection()
         {
-            conn.Open();
-            conn.Close();
+            lock (conn)
+            {
+                conn.Open();
+                conn.Close();
+            }
         }
 
         /// <summary>
@@ -144,8 +152,11 @@ namespace MelneVex.Framework
         /// </summary>
         public DataTable ExecuteReader(string commandString)
         {
-            cmd.CommandText = commandString;
-            return ExecuteReader(cmd);
+            lock (conn)
+            {
+                cmd.CommandText = commandString;
+                return ExecuteReader(cmd);
+            }
         }
 
 
@@ -157,6 +168,7 @@ namespace MelneVex.Framework
             // The adapter opens and closes the connection itself when it finds it closed.
             SqlDataAdapter dataAdapter = new SqlDataAdapter(commandString, conn);
             DataTable tableScheme = new DataTable();
+            lock (conn)
             dataAdapter.Fill(tableScheme);
             return tableScheme;
         }

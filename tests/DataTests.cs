@@ -13,7 +13,6 @@ public class DataTests
     static SqlCommand Command(string text, int id, string name) =>
         new SqlCommand(text) { Parameters = { new SqlParameter("@id", id), new SqlParameter("@name", name) } };
 
-    // test_rows holds (1, 'one') and (2, NULL); test_add(id, name) adds a row
     public DataTests()
     {
         data.ExecuteReader("DROP TABLE IF EXISTS test_rows; CREATE TABLE test_rows (id integer, name text); CREATE OR REPLACE PROCEDURE test_add(id integer, name text) LANGUAGE sql AS $$ INSERT INTO test_rows VALUES (id, name) $$");
@@ -34,6 +33,7 @@ public class DataTests
         Assert.Throws<SqlException>(() => data.ExecuteReader("SELECT * FROM no_such_table"));
         var columns = data.ExecuteReader("SELECT * FROM test_rows WHERE id < 0").Columns;
         Assert.Equal((typeof(int), typeof(string)), (columns["id"].DataType, columns["name"].DataType));
+        Parallel.For(0, 20, i => Assert.Equal(i % 2, data.ExecuteReader(i % 2 == 0 ? "SELECT 0" : "SELECT 1").Rows[0][0]));
     }
 
     [Fact]
