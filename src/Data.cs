@@ -79,7 +79,7 @@ namespace MelneVex.Framework
                     // The command type is forced to StoredProcedure, so CommandText must be a
                     // procedure name, not SQL text.
                     command.CommandType = CommandType.StoredProcedure;
-                    if (conn.State == System.Data.ConnectionState.Open)
+                    if (conn.State == ConnectionState.Open)
                         conn.Close();
                     
                     conn.Open();
